@@ -1,0 +1,166 @@
+using System;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Text;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Input;
+using System.Xml;
+
+namespace Updater
+{
+    /// <summary>
+    /// Interaction logic for MainWindow.xaml
+    /// </summary>
+    public partial class MainWindow : Window
+    {
+        private string path;
+        private XmlDocument document = new XmlDocument();
+        public MainWindow()
+        {
+            InitializeComponent();
+            ProgramUpdate();
+        }
+
+        protected override void OnMouseLeftButtonDown(MouseButtonEventArgs e)
+        {
+            base.OnMouseLeftButtonDown(e);
+            if(e.ButtonState == MouseButtonState.Pressed) DragMove();
+        }
+
+        private void ProgramUpdate()
+        {
+            var request = (HttpWebRequest)WebRequest.Create("http://updates.vendor.example/Update/kompakt/AmalvaRotor/Setup/amalvarotor_updater.xml");
+
+            try
+            {
+                var response = (HttpWebResponse)request.GetResponse();
+
+                if (response.StatusCode == HttpStatusCode.OK)
+                {
+                    document.XmlResolver = null;
+                    document.LoadXml(new StreamReader(response.GetResponseStream()).ReadToEnd());
+                    Version userVersion;
+                    Version.TryParse(FileVersionInfo.GetVersionInfo(System.AppDomain.CurrentDomain.BaseDirectory + "AmalvaRotor.exe").ProductVersion, out userVersion);
+                    var prorgamVersion = Version.Parse(document["root"]["install"]["version"].InnerText);
+
+                    if (userVersion < prorgamVersion)
+                    {
+                        DownloadProgress.Visibility = System.Windows.Visibility.Visible;
+                        var client = new WebClient();
+                        client.DownloadProgressChanged += ClientProgressChanged;
+                        client.DownloadFileCompleted += ClienDownloadFileCompleted;
+                        var url = document["root"]["install"]["url"].InnerText;
+                        path = document["root"]["install"]["path"].InnerText;
+                        client.DownloadFileAsync(new Uri(url), (Path.GetTempPath() + path));
+                        client.Dispose();
+                    }
+                    else
+                    {
+                        var runProgram = new ProcessStartInfo
+                        {
+                            FileName = (System.AppDomain.CurrentDomain.BaseDirectory + "AmalvaRotor.exe"),
+                        };
+
+                        var process = new Process { StartInfo = runProgram };
+
+                        try
+                        {
+                            process.Start();
+                            Environment.Exit(0);
+                            process.WaitForExit();
+                        }
+                        catch (Exception)
+                        {
+                            throw;
+                        }
+                    }
+                }
+                else
+                {
+                    MessageBox.Show(String.Concat("Could not retrieve document from the URL, response code: ", response.StatusCode), "Update error");
+                }
+            }
+            catch (Exception e)
+            {
+                MessageBox.Show(e.Message, "Update error");
+            }
+
+        }
+
+        private void ClientProgressChanged(object sender, DownloadProgressChangedEventArgs e)
+        {
+            var bytesIn = double.Parse(e.BytesReceived.ToString());
+            var totalBytes = double.Parse(e.TotalBytesToReceive.ToString());
+            var percentage = bytesIn / totalBytes * 100;
+            DownloadProgress.Value = int.Parse(Math.Truncate(percentage).ToString());
+        }
+
+        private void ClienDownloadFileCompleted(object sender, AsyncCompletedEventArgs e)
+        {
+            var upd = new ProcessStartInfo();
+            var proc = new Process();
+            upd.Arguments = "/S /D=" + System.AppDomain.CurrentDomain.BaseDirectory;
+            upd.FileName = Path.GetTempPath() + path;
+            try
+            {
+                Task.Factory.StartNew(() =>
+                {
+                    Dispatcher.BeginInvoke(new Action(OnStartInstall));
+
+                    proc  = Process.Start(upd);
+                    proc.WaitForExit();
+
+                    Dispatcher.BeginInvoke(new Action(OnUpdateInstall));
+                });
+            }
+            catch (Exception exception)
+            {
+                MessageBox.Show(exception.Message);
+                InstallProgress.IsIndeterminate = false;
+            }
+        }
+        private void OnStartInstall()
+        {
+            InstallProgress.IsIndeterminate = true;
+        }
+
+        private void OnUpdateInstall()
+        {
+            InstallProgress.IsIndeterminate = false;
+            InstallProgress.Value = 100;
+            var sb = new StringBuilder();
+            sb.Append(document["root"]["changelog"].InnerText);
+            Changelog.Text = sb.ToString();
+            RunAmalvaRotor.Visibility = System.Windows.Visibility.Visible;
+        }
+
+        private void Changelog_Loaded(object sender, RoutedEventArgs e)
+        {
+
+        }
+
+        private void RunAmalvaRotor_Click(object sender, RoutedEventArgs e)
+        {
+            var runProgram = new ProcessStartInfo
+            {
+                FileName = (System.AppDomain.CurrentDomain.BaseDirectory + "AmalvaRotor.exe"),
+            };
+
+            var process = new Process { StartInfo = runProgram };
+
+            try
+            {
+                process.Start();
+                Environment.Exit(0);
+                process.WaitForExit();
+            }
+            catch (Exception)
+            {
+                throw;
+            }
+        }
+    }
+}

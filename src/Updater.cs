@@ -32,7 +32,7 @@ namespace Updater
 
         private void ProgramUpdate()
         {
-            var request = (HttpWebRequest)WebRequest.Create("http://updates.vendor.example/Update/kompakt/AmalvaRotor/Setup/amalvarotor_updater.xml");
+            var request = (HttpWebRequest)WebRequest.Create(System.Configuration.ConfigurationManager.AppSettings["UpdateUrl"]);
 
             try
             {

@@ -92,21 +92,27 @@ namespace Updater
 
         private void ClientProgressChanged(object sender, DownloadProgressChangedEventArgs e)
         {
+            if (e.TotalBytesToReceive < 0) return;
             var bytesIn = double.Parse(e.BytesReceived.ToString());
             var totalBytes = double.Parse(e.TotalBytesToReceive.ToString());
             var percentage = bytesIn / totalBytes * 100;
             DownloadProgress.Value = int.Parse(Math.Truncate(percentage).ToString());
         }
 
-        private void ClienDownloadFileCompleted(object sender, AsyncCompletedEventArgs e)
+        private async void ClienDownloadFileCompleted(object sender, AsyncCompletedEventArgs e)
         {
+            if (e.Error != null)
+            {
+                MessageBox.Show(e.Error.Message, "Update error");
+                return;
+            }
             var upd = new ProcessStartInfo();
             var proc = new Process();
             upd.Arguments = "/S /D=" + System.AppDomain.CurrentDomain.BaseDirectory;
             upd.FileName = Path.GetTempPath() + path;
             try
             {
-                Task.Factory.StartNew(() =>
+                await Task.Factory.StartNew(() =>
                 {
                     Dispatcher.BeginInvoke(new Action(OnStartInstall));
 
@@ -118,7 +124,7 @@ namespace Updater
             }
             catch (Exception exception)
             {
-                MessageBox.Show(exception.Message);
+                MessageBox.Show(exception.Message, "Update error");
                 InstallProgress.IsIndeterminate = false;
             }
         }

@@ -44,14 +44,14 @@ namespace Updater
                     document.LoadXml(new StreamReader(response.GetResponseStream()).ReadToEnd());
                     Version userVersion;
                     Version.TryParse(FileVersionInfo.GetVersionInfo(System.AppDomain.CurrentDomain.BaseDirectory + "AmalvaRotor.exe").ProductVersion, out userVersion);
-                    var prorgamVersion = Version.Parse(document["root"]["install"]["version"].InnerText);
+                    var programVersion = Version.Parse(document["root"]["install"]["version"].InnerText);
 
-                    if (userVersion < prorgamVersion)
+                    if (userVersion < programVersion)
                     {
                         DownloadProgress.Visibility = System.Windows.Visibility.Visible;
                         var client = new WebClient();
                         client.DownloadProgressChanged += ClientProgressChanged;
-                        client.DownloadFileCompleted += ClienDownloadFileCompleted;
+                        client.DownloadFileCompleted += ClientDownloadFileCompleted;
                         var url = document["root"]["install"]["url"].InnerText;
                         path = document["root"]["install"]["path"].InnerText;
                         client.DownloadFileAsync(new Uri(url), (Path.GetTempPath() + path));
@@ -99,7 +99,7 @@ namespace Updater
             DownloadProgress.Value = int.Parse(Math.Truncate(percentage).ToString());
         }
 
-        private async void ClienDownloadFileCompleted(object sender, AsyncCompletedEventArgs e)
+        private async void ClientDownloadFileCompleted(object sender, AsyncCompletedEventArgs e)
         {
             if (e.Error != null)
             {

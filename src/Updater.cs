@@ -3,7 +3,6 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
-using System.Text;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
@@ -137,9 +136,7 @@ namespace Updater
         {
             InstallProgress.IsIndeterminate = false;
             InstallProgress.Value = 100;
-            var sb = new StringBuilder();
-            sb.Append(document["root"]["changelog"].InnerText);
-            Changelog.Text = sb.ToString();
+            Changelog.Text = document["root"]["changelog"].InnerText;
             RunAmalvaRotor.Visibility = System.Windows.Visibility.Visible;
         }
 
